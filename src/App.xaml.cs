@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ModManagerGUI
+{
+    public partial class App : Application
+    {
+    }
+}
