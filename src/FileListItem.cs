@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using System.IO.Compression;
 using ModManagerGUI.Services;
-using ModManagerGUI.ViewModels;
 
 namespace ModManagerGUI
 {

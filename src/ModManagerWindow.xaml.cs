@@ -28,6 +28,7 @@ using Path = System.IO.Path;
 using MessageBox = System.Windows.MessageBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Binding = System.Windows.Data.Binding;
+using FileItem = ModManagerGUI.PVKManagementControl.PVKFileItem;
 
 namespace ModManagerGUI
 {
@@ -3317,7 +3318,7 @@ user.cfg=0
         /// Example: ".pak" gives "PAK" plus the file suffix; a file without an extension gets only
         /// the suffix.
         /// </summary>
-        private string GetFileType(string extension)
+        internal static string GetFileType(string extension)
         {
             return extension.ToUpper().TrimStart('.') + "文件";
         }
@@ -4089,7 +4090,7 @@ user.cfg=0
         /// Divides by 1024 until the value is under 1024 or the unit is GB. Example: 1536 gives
         /// "1.5 KB", 1023 gives "1023 B", and 5 TiB gives "5120 GB".
         /// </summary>
-        private string FormatFileSize(long bytes)
+        internal static string FormatFileSize(long bytes)
         {
             string[] sizes = { "B", "KB", "MB", "GB" };
             int order = 0;

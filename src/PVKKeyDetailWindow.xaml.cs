@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using ModManagerGUI.ModManager.Core;
 using System;
 using System.Collections.Generic;
 using System.IO;
