@@ -1020,6 +1020,18 @@ namespace ModManagerGUI
             ModManagerWindow modManagerWindow = new ModManagerWindow();
             modManagerWindow.Owner = this;
             modManagerWindow.ShowDialog();
+
+            // MOD管理窗口关闭后，重新加载MOD列表
+            LoadAllMods();
+            if (availableMods.Count > 0)
+            {
+                // 确保当前MOD索引有效
+                if (currentModIndex >= availableMods.Count)
+                {
+                    currentModIndex = 0;
+                }
+                DisplayMod(availableMods[currentModIndex]);
+            }
         }
     }
 }
