@@ -147,7 +147,7 @@ namespace ModManagerGUI
         {
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
-                var baseSearchPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "base", "base.pkey");
+                var baseSearchPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "base", "Meteor.pvkey");
 
                 if (File.Exists(baseSearchPath))
                 {
@@ -339,7 +339,7 @@ namespace ModManagerGUI
             {
                 var savedMods = PKeyFileHandler.GetSavedMods();
 
-                var basePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "base", "base.pkey");
+                var basePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "base", "Meteor.pvkey");
                 if (File.Exists(basePath))
                 {
                     if (!savedMods.Contains("base"))

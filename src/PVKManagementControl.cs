@@ -1663,6 +1663,37 @@ namespace ModManagerGUI
             }
         }
 
+        private async void BtnRepack_Click(object sender, RoutedEventArgs e)
+        {
+            if (editingContext?.TempEditPath == null) return;
+
+            try
+            {
+                ShowProgress("正在重新打包PVK文件...");
+                _cancellationTokenSource = new CancellationTokenSource();
+
+                bool result = await _pvkOperationModule.RepackEditedPVKAsync(
+                    editingContext.TempEditPath, editingContext.OriginalPvkPath,
+                    new Progress<int>(progress => UpdateProgress(progress)),
+                    _cancellationTokenSource.Token);
+
+                if (result)
+                {
+                    MessageBox.Show($"重打包完成！已保存到 {Path.GetFileName(editingContext.OriginalPvkPath)}", "完成",
+                                  MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                MessageBox.Show("操作已取消", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            finally
+            {
+                HideProgress();
+                RefreshPVKFileList();
+            }
+        }
+
         public async void EditSelectedPVKForInfoOnly()
         {
             if (!CheckLoginRequired("编辑PVK基本信息")) return;

@@ -72,7 +72,7 @@ namespace ModManagerGUI
                 _instance = this;
             }
             cmbUsername = this.FindName("cmbUsername") as ComboBox;
-            chkRememberMe = this.FindName("chkRememberMe") as CheckBox;
+            chkRememberMe = this.FindName("chkRememberPassword") as CheckBox;
             if (cmbUsername != null)
             {
                 cmbUsername.GotFocus += TextBox_GotFocus;
@@ -1466,6 +1466,12 @@ namespace ModManagerGUI
             {
                 // 直接转发到详情窗口
                 ForwardModListToDetail(modList);
+
+                // 已登录时重新显示当前账号的详情，从密钥文件重新读取密钥并绘制
+                if (currentAccount != null && currentlyDisplayedAccount != null)
+                {
+                    ShowKeyDetailWindowForAccount(currentlyDisplayedAccount);
+                }
             }
             catch (Exception)
             {
