@@ -63,7 +63,7 @@ namespace ModManagerGUI
                 {
                     if (!string.IsNullOrEmpty(baseDirectory))
                     {
-                        string fullPath = file.FileName;
+                        string fullPath = Path.Combine(baseDirectory, file.FilePath ?? "", file.FileName);
                         string relativePath = "";
                         
                         if (isSingleFile)
