@@ -839,7 +839,7 @@ namespace ModManagerGUI.PVKModules
                 {
                     Lkey = lKey,
                     Ckey = cKey,
-                    EnableEncryption = !string.IsNullOrEmpty(cKey)
+                    EnableEncryption = false
                 };
 
                 OnProgressStatusChanged("正在收集文件...");
