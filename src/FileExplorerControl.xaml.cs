@@ -49,7 +49,8 @@ namespace ModManagerGUI
                     items.Add(new FileItem { Name = "[..]", Type = "上级目录", FullPath = Directory.GetParent(path)?.FullName, IsDirectory = true });
                 }
 
-                foreach (var dirInfo in new DirectoryInfo(path).GetDirectories().OrderBy(d => d.Name))
+                var folder = new DirectoryInfo(path);
+                foreach (var dirInfo in folder.GetDirectories().OrderBy(d => d.Name))
                 {
                     items.Add(new FileItem
                     {
@@ -61,7 +62,7 @@ namespace ModManagerGUI
                     });
                 }
 
-                foreach (var fileInfo in new DirectoryInfo(path).GetFiles().OrderBy(f => f.Name))
+                foreach (var fileInfo in folder.GetFiles().OrderBy(f => f.Name))
                 {
                     items.Add(new FileItem
                     {
