@@ -20,6 +20,7 @@ namespace ModManagerGUI
     {
         private string configFilePath;
         private string currentSelectedMod;
+        private string loadedFullScreen = "0";
         private Point? dragStartPoint;
         private bool isDragging;
         private System.Drawing.Rectangle screenBounds;
@@ -792,6 +793,12 @@ namespace ModManagerGUI
                     }
                 }
 
+                // 全屏由主窗口设置，保存时原样写回
+                if (configDict.ContainsKey("FullScreen"))
+                {
+                    loadedFullScreen = configDict["FullScreen"];
+                }
+
                 // 应用配置到UI
                 ApplyConfigIniToUI(configDict);
 
@@ -1235,7 +1242,7 @@ namespace ModManagerGUI
                 string texQuality = GetComboBoxTagValue(TextureComboBox);
                 string modelQuality = GetComboBoxTagValue(ModelQualityComboBox);
                 string sound = GetComboBoxTagValue(SoundComboBox);
-                string fullScreen = "0"; // 固定值
+                string fullScreen = loadedFullScreen; // 保留主窗口的全屏设置
                 string relayServer = GetComboBoxTagValue(PlayerCountComboBox);
 
                 string configContent = $"DisplayColor {displayColor}\nWidth {width}\nHeight {height}\nTexQuality {texQuality}\nModelQuality {modelQuality}\nSound {sound}\nFullScreen {fullScreen}\nRelayServer {relayServer}";
