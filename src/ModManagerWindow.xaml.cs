@@ -126,7 +126,7 @@ namespace ModManagerGUI
         /// <summary>
         /// Path-search combo boxes keyed by their exact ini key, such as "cmodel" or "waves.pak".
         /// ShowModSettings fills the dictionary and HideModSettings empties it; while it is empty
-        /// every key saves as "0".
+        /// every key saves the value the ini already holds.
         /// </summary>
         private Dictionary<string, ComboBox> dynamicComboBoxes = new Dictionary<string, ComboBox>();
 
@@ -3209,6 +3209,15 @@ user.cfg=0
                     // 优先使用 description 字段，其次 info 字段
                     txtModInfo.Text = iniData.ContainsKey("description") ? iniData["description"] :
                                      (iniData.ContainsKey("info") ? iniData["info"] : "暂无描述");
+
+                    // 路径搜索设置显示INI中保存的值
+                    foreach (var pair in dynamicComboBoxes)
+                    {
+                        if (iniData.ContainsKey(pair.Key.ToLower()))
+                        {
+                            SetComboBoxSelection(pair.Value, iniData[pair.Key.ToLower()]);
+                        }
+                    }
                 }
                 else
                 {
@@ -3336,8 +3345,8 @@ user.cfg=0
         }
 
         /// <summary>
-        /// Resets every path-search combo box to "0". LoadModConfig calls this first, so each load
-        /// starts from those values.
+        /// Resets every path-search combo box to "0". LoadModConfig calls this first, so a key the
+        /// ini lacks shows "0".
         /// </summary>
         private void ClearModConfig()
         {
@@ -3398,10 +3407,15 @@ user.cfg=0
         /// <summary>
         /// Rebuilds the whole file from a fixed template, the text boxes and the combo boxes, so
         /// comments or keys not in the template are lost. A missing combo box, as when the settings
-        /// panel is closed, writes "0". Encoding.UTF8 writes a byte order mark.
+        /// panel is closed, keeps the value the ini holds, or "0" when it has none. Encoding.UTF8
+        /// writes a byte order mark.
         /// </summary>
         private void SaveModConfig(string iniFilePath)
         {
+            Dictionary<string, string> savedData = File.Exists(iniFilePath) ? ReadIniFile(iniFilePath) : new Dictionary<string, string>();
+            string GetConfigValue(string key) => GetComboBoxByKey(key) != null ? GetComboBoxValue(GetComboBoxByKey(key))
+                : (savedData.ContainsKey(key.ToLower()) ? savedData[key.ToLower()] : "0");
+
             List<string> lines = new List<string>
             {
                 "#=============================================",
@@ -3419,25 +3433,25 @@ user.cfg=0
                 "",
                 "[ModConfig]",
                 "# 路径搜索文件夹配置 (0=使用BASE补全, 1=仅使用MOD自身)",
-                $"cmodel={GetComboBoxValue(GetComboBoxByKey("cmodel"))}",
-                $"Common={GetComboBoxValue(GetComboBoxByKey("Common"))}",
-                $"Level={GetComboBoxValue(GetComboBoxByKey("Level"))}",
-                $"music={GetComboBoxValue(GetComboBoxByKey("music"))}",
-                $"Patch={GetComboBoxValue(GetComboBoxByKey("Patch"))}",
-                $"pmodel={GetComboBoxValue(GetComboBoxByKey("pmodel"))}",
-                $"PScriptLib={GetComboBoxValue(GetComboBoxByKey("PScriptLib"))}",
-                $"SFX={GetComboBoxValue(GetComboBoxByKey("SFX"))}",
-                $"UserData={GetComboBoxValue(GetComboBoxByKey("UserData"))}",
-                $"Waves={GetComboBoxValue(GetComboBoxByKey("Waves"))}",
+                $"cmodel={GetConfigValue("cmodel")}",
+                $"Common={GetConfigValue("Common")}",
+                $"Level={GetConfigValue("Level")}",
+                $"music={GetConfigValue("music")}",
+                $"Patch={GetConfigValue("Patch")}",
+                $"pmodel={GetConfigValue("pmodel")}",
+                $"PScriptLib={GetConfigValue("PScriptLib")}",
+                $"SFX={GetConfigValue("SFX")}",
+                $"UserData={GetConfigValue("UserData")}",
+                $"Waves={GetConfigValue("Waves")}",
                 "# 路径搜索文件配置 (0=使用BASE补全, 1=仅使用MOD自身)",
-                $"ctexture.pak={GetComboBoxValue(GetComboBoxByKey("ctexture.pak"))}",
-                $"ETexture.pak={GetComboBoxValue(GetComboBoxByKey("ETexture.pak"))}",
-                $"Meteor.res={GetComboBoxValue(GetComboBoxByKey("Meteor.res"))}",
-                $"ptexture.pak={GetComboBoxValue(GetComboBoxByKey("ptexture.pak"))}",
-                $"TexturePatch.pak={GetComboBoxValue(GetComboBoxByKey("TexturePatch.pak"))}",
-                $"UITexture.pak={GetComboBoxValue(GetComboBoxByKey("UITexture.pak"))}",
-                $"waves.pak={GetComboBoxValue(GetComboBoxByKey("waves.pak"))}",
-                $"user.cfg={GetComboBoxValue(GetComboBoxByKey("user.cfg"))}",
+                $"ctexture.pak={GetConfigValue("ctexture.pak")}",
+                $"ETexture.pak={GetConfigValue("ETexture.pak")}",
+                $"Meteor.res={GetConfigValue("Meteor.res")}",
+                $"ptexture.pak={GetConfigValue("ptexture.pak")}",
+                $"TexturePatch.pak={GetConfigValue("TexturePatch.pak")}",
+                $"UITexture.pak={GetConfigValue("UITexture.pak")}",
+                $"waves.pak={GetConfigValue("waves.pak")}",
+                $"user.cfg={GetConfigValue("user.cfg")}",
                 "# 也可以指定单独的文件,",
                 "# sn01=0",
                 "# snxx=1",
@@ -3593,8 +3607,8 @@ user.cfg=0
         /// <summary>
         /// Builds the settings panel in code: 10 folder keys and 8 file keys, each a combo box with
         /// items tagged "0" and "1". Each box is registered under its ini key, and the panel is put
-        /// into scrollViewerSettings. The final LoadModConfig calls ClearModConfig, which sets
-        /// every new box to "0". FindResource throws if any named style is missing.
+        /// into scrollViewerSettings. The final LoadModConfig sets every new box to the ini's
+        /// value, or "0" when it has none. FindResource throws if any named style is missing.
         /// </summary>
         private void ShowModSettings()
         {
@@ -3746,19 +3760,13 @@ user.cfg=0
         }
 
         /// <summary>
-        /// Clearing the dictionary makes every later save write "0" for all path keys, because
-        /// GetComboBoxByKey then returns null.
+        /// Clearing the dictionary makes every later save keep the ini's values for all path keys,
+        /// because GetComboBoxByKey then returns null.
         /// </summary>
         private void HideModSettings()
         {
-            Grid lowerContentArea = this.FindName("lowerContentArea") as Grid;
-            var borderModSettings = lowerContentArea.Children.OfType<Border>()
-                .FirstOrDefault(b => b.Name == "borderModSettings");
-
-            if (borderModSettings != null)
-            {
-                lowerContentArea.Children.Remove(borderModSettings);
-            }
+            ScrollViewer scrollViewer = this.FindName("scrollViewerSettings") as ScrollViewer;
+            scrollViewer.Content = null;
 
             dynamicComboBoxes.Clear();
         }
