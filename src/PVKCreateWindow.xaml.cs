@@ -1028,6 +1028,8 @@ namespace ModManagerGUI
                 if (_selectedItems.Count == 1 && Directory.Exists(_selectedItems[0]))
                 {
                     SaveBasicInfoToIni();
+                    // 重新收集文件，使新写入的INI也被打包
+                    RecollectAllFilesWithCommonRoot();
                 }
 
                 // 4. 设置创建中状态

@@ -1665,7 +1665,8 @@ namespace ModManagerGUI
 
         private async void BtnRepack_Click(object sender, RoutedEventArgs e)
         {
-            if (editingContext?.TempEditPath == null) return;
+            // 只重打包完全编辑时解压到的临时目录
+            if (editingContext?.TempEditPath?.Contains(Path.GetTempPath()) != true) return;
 
             try
             {
@@ -2969,6 +2970,11 @@ namespace ModManagerGUI
         private void RefreshPVKFileList()
         {
             _fileBrowserModule.RefreshFileList();
+        }
+
+        private void TxtPVKFileSearch_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            RefreshPVKFileList();
         }
 
         private PVKInfo ReadPVKInfo(string pvkName)

@@ -55,6 +55,13 @@ namespace ModManagerGUI.PVKModules
                     continue;
                 }
 
+                // 搜索框：只保留名称包含搜索文字的文件（不区分大小写）
+                string searchText = _parent.txtPVKFileSearch.Text;
+                if (!string.IsNullOrEmpty(searchText) && item.Name.IndexOf(searchText, StringComparison.OrdinalIgnoreCase) < 0)
+                {
+                    continue;
+                }
+
                 string ext = Path.GetExtension(item.FullPath)?.ToLower() ?? "";
                 bool shouldInclude = true;
 

@@ -825,8 +825,11 @@ namespace ModManagerGUI.PVKModules
                 OnProgressStatusChanged("正在重新打包PVK文件...");
                 OnProgressValueChanged(20);
 
-                string lKey = GetLKeyFromSettings();
-                string cKey = GetCKeyFromSettings();
+                // 临时目录中无法得知PVK名称，按原PVK文件取密钥
+                string pvkFolder = Path.GetDirectoryName(originalPvkPath) ?? "";
+                var keys = GetKeysFromPvKeyFile(pvkFolder, DetermineModNameForOperation(pvkFolder), Path.GetFileNameWithoutExtension(originalPvkPath));
+                string lKey = !string.IsNullOrEmpty(keys?.LKey) ? keys.LKey : GetLKeyFromSettings();
+                string cKey = !string.IsNullOrEmpty(keys?.CKey) ? keys.CKey : GetCKeyFromSettings();
 
                 if (string.IsNullOrEmpty(lKey))
                 {
