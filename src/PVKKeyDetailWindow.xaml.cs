@@ -1078,6 +1078,12 @@ namespace ModManagerGUI
                     string modPath = GetModPath(modName);
                     List<string> pvkNames = ScanModFolderForSubdirectories(modPath);
 
+                    if (!pvkNames.Contains("Meteor"))
+                    {
+                        pvkNames.Add("Meteor");
+                        pvkNames.Sort();
+                    }
+
                     modPvkNames[modName] = pvkNames;
                     keyData[modName] = new Dictionary<string, PvkKeyPair>();
 

@@ -1447,6 +1447,7 @@ namespace ModManagerGUI
                 if (currentAccount != null && currentAccount.Username.Equals("SysAdmin", StringComparison.OrdinalIgnoreCase))
                 {
                     // 管理员查看账号MOD列表，不切换密钥
+                    currentlyDisplayedAccount = selectedAccount;
                     ViewUserModsAsAdmin(selectedAccount.Username);
                 }
                 else
@@ -1835,6 +1836,21 @@ namespace ModManagerGUI
 
         private void ShowErrorMessage(string message)
         {
+            // 提示显示在用户当前所在的面板：注册面板写入注册错误提示，主面板弹窗
+            var registerPanel = this.FindName("registerPanel") as Grid;
+            var mainPanel = this.FindName("mainPanel") as Grid;
+            var txtRegisterError = this.FindName("txtRegisterError") as TextBlock;
+            if (registerPanel?.Visibility == Visibility.Visible && txtRegisterError != null)
+            {
+                txtRegisterError.Text = message;
+                txtRegisterError.Visibility = Visibility.Visible;
+                return;
+            }
+            if (mainPanel?.Visibility == Visibility.Visible)
+            {
+                MessageBox.Show(message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             var txtErrorMessage = this.FindName("txtErrorMessage") as TextBlock;
             if (txtErrorMessage != null)
             {
