@@ -235,16 +235,7 @@ namespace ModManagerGUI
                 migrationWindow.ShowDialog();
                 
                 // 迁移窗口关闭后，重新加载MOD列表
-                LoadAllMods();
-                if (availableMods.Count > 0)
-                {
-                    // 确保当前MOD索引有效
-                    if (currentModIndex >= availableMods.Count)
-                    {
-                        currentModIndex = 0;
-                    }
-                    DisplayMod(availableMods[currentModIndex]);
-                }
+                ReloadAndDisplayMods();
             }
             catch (Exception ex)
             {
@@ -1002,6 +993,12 @@ namespace ModManagerGUI
             settingsWindow.Owner = this;
             settingsWindow.ShowDialog();
             
+            ReloadAndDisplayMods();
+        }
+
+        // 重新加载MOD列表并显示当前MOD
+        private void ReloadAndDisplayMods()
+        {
             LoadAllMods();
             if (availableMods.Count > 0)
             {
@@ -1022,16 +1019,7 @@ namespace ModManagerGUI
             modManagerWindow.ShowDialog();
 
             // MOD管理窗口关闭后，重新加载MOD列表
-            LoadAllMods();
-            if (availableMods.Count > 0)
-            {
-                // 确保当前MOD索引有效
-                if (currentModIndex >= availableMods.Count)
-                {
-                    currentModIndex = 0;
-                }
-                DisplayMod(availableMods[currentModIndex]);
-            }
+            ReloadAndDisplayMods();
         }
     }
 }

@@ -45,6 +45,8 @@ namespace ModManagerGUI.PVKModules
         {
             if (allItems == null) return new List<PVKManagementControl.PVKFileItem>();
             var filteredItems = new List<PVKManagementControl.PVKFileItem>();
+            // 搜索框：只保留名称包含搜索文字的文件（不区分大小写）
+            string searchText = _parent.txtPVKFileSearch.Text;
 
             foreach (var item in allItems)
             {
@@ -55,8 +57,6 @@ namespace ModManagerGUI.PVKModules
                     continue;
                 }
 
-                // 搜索框：只保留名称包含搜索文字的文件（不区分大小写）
-                string searchText = _parent.txtPVKFileSearch.Text;
                 if (!string.IsNullOrEmpty(searchText) && item.Name.IndexOf(searchText, StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     continue;
