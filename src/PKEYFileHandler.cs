@@ -91,16 +91,12 @@ namespace ModManagerGUI
             {
                 // 基础MOD放在base目录下
                 var baseDir = Path.Combine(AppRoot, "base");
-                if (!Directory.Exists(baseDir))
-                    Directory.CreateDirectory(baseDir);
                 return Path.Combine(baseDir, "Meteor.pvkey");
             }
             else
             {
                 // 其他MOD放在mods/{modname}目录下
                 var modDir = Path.Combine(ModsRoot, modName);
-                if (!Directory.Exists(modDir))
-                    Directory.CreateDirectory(modDir);
                 return Path.Combine(modDir, "Meteor.pvkey");
             }
         }
@@ -231,7 +227,7 @@ namespace ModManagerGUI
 
                 // 权限检查逻辑：
                 // 1. 管理员直接通过
-                if (isAdmin || currentUsername.Equals("示例用户", StringComparison.OrdinalIgnoreCase))
+                if (isAdmin)
                 {
                     hasPermission = true;
                 }

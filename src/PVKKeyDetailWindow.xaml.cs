@@ -187,6 +187,7 @@ namespace ModManagerGUI
                     return false;
                 }
 
+                GenerateKeysForAllPvks();
                 creatorUsername = actualCreator;
             }
             else if (string.IsNullOrEmpty(creatorUsername))
@@ -261,6 +262,11 @@ namespace ModManagerGUI
             if (loadedKeys.Count == 0)
             {
                 return false;
+            }
+
+            if (!keyData.ContainsKey(modName))
+            {
+                keyData[modName] = new Dictionary<string, PvkKeyPair>();
             }
 
             foreach (var kvp in loadedKeys)
@@ -377,7 +383,7 @@ namespace ModManagerGUI
                     }
                 }
             }
-            else if (e.Key == Key.Delete)
+            else if (e.Key == Key.Delete && !(e.OriginalSource is TextBox))
             {
                 if (!string.IsNullOrEmpty(selectedMod) && selectedPvks.Count > 0)
                 {
@@ -385,7 +391,7 @@ namespace ModManagerGUI
                     e.Handled = true;
                 }
             }
-            else if (e.Key == Key.A && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            else if (e.Key == Key.A && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control && !(e.OriginalSource is TextBox))
             {
                 if (!string.IsNullOrEmpty(selectedMod) && keyData.ContainsKey(selectedMod))
                 {
@@ -1374,6 +1380,11 @@ namespace ModManagerGUI
         private void EnterPvkEditMode(Border border, string oldPvkName)
         {
             var container = border.Child as Grid;
+            if (border.Child is TextBlock cellText)
+            {
+                border.Child = container = new Grid();
+                container.Children.Add(cellText);
+            }
             if (container == null)
                 return;
 
@@ -1891,11 +1902,11 @@ namespace ModManagerGUI
             selectedMod = string.Empty;
             selectedPvks.Clear();
 
+            InitializeData();
+
             InitializeBaseData();
 
             LoadUserMods(username, false);
-
-            InitializeData();
 
             UpdateDisplay();
             ResetPvkScrollPosition();

@@ -355,10 +355,10 @@ namespace ModManagerGUI
 
                 cmbUsername.Items.Clear();
 
-                // 添加账号列表
-                foreach (var account in accounts)
+                // 添加登录历史
+                foreach (var historyName in loginHistory)
                 {
-                    cmbUsername.Items.Add(account.Username);
+                    cmbUsername.Items.Add(historyName);
                 }
 
                 // 恢复当前输入
@@ -368,7 +368,7 @@ namespace ModManagerGUI
 
         public void SetAutoLogoutOnTabSwitch(bool enabled)
         {
-            autoLogoutOnTabSwitch = false;
+            autoLogoutOnTabSwitch = enabled;
         }
         private void InitializeEncryptionKey()
         {
@@ -1282,7 +1282,7 @@ namespace ModManagerGUI
                     ShowSuccessMessage("密码修改成功！");
 
                     MessageBox.Show("密码已修改，请重新登录", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
-                    Logout();
+                    Logout(true);
                 }
                 catch (Exception ex)
                 {
@@ -1535,6 +1535,7 @@ namespace ModManagerGUI
 
                 List<string> allMods = PKeyFileHandler.GetSavedMods();
                 int deletedCount = 0;
+                int failedCount = 0;
 
                 foreach (string modName in allMods)
                 {
@@ -1548,12 +1549,20 @@ namespace ModManagerGUI
                             {
                                 deletedCount++;
                             }
+                            else
+                            {
+                                failedCount++;
+                            }
                         }
                     }
                     catch (Exception)
                     {
+                        failedCount++;
                     }
                 }
+
+                if (failedCount > 0)
+                    throw new IOException($"{failedCount} 个密钥文件删除失败");
             }
             catch (Exception)
             {
@@ -1817,7 +1826,7 @@ namespace ModManagerGUI
 
         private void BtnLogout_Click(object sender, RoutedEventArgs e)
         {
-            Logout();
+            Logout(true);
         }
 
         private void BtnDeleteAccount_Click(object sender, RoutedEventArgs e)
