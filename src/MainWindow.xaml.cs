@@ -466,9 +466,9 @@ namespace ModManagerGUI
                 // 写回文件
                 File.WriteAllLines(configPath, lines, System.Text.Encoding.UTF8);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // 忽略写入错误
+                MessageBox.Show($"写入FileRedi.ini失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         
@@ -822,6 +822,7 @@ namespace ModManagerGUI
                     }
                     process.StartInfo.WorkingDirectory = gameRootPath;
                     process.Start();
+                    process.Dispose();
                     
                     // 检查是否需要启动后关闭
                     if (closeAfterLaunch)

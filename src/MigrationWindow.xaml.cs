@@ -424,12 +424,14 @@ namespace ModManagerGUI
             {
                 item.IsSelected = true;
                 UpdateSelectedCount();
+                UpdateSelectAllCheckbox();
             };
             
             checkBox.Unchecked += (s, e) => 
             {
                 item.IsSelected = false;
                 UpdateSelectedCount();
+                UpdateSelectAllCheckbox();
             };
             
             Grid.SetColumn(checkBox, 0);
@@ -622,6 +624,11 @@ namespace ModManagerGUI
                     {
                         MessageBox.Show($"迁移完成!\n成功: {successCount} 个\n失败: {errorCount} 个", 
                                       "迁移结果", MessageBoxButton.OK, MessageBoxImage.Warning);
+
+                        // 已迁移的条目不再存在，重新扫描列表
+                        ScanGameDirectory();
+                        PopulateFileList();
+                        UpdateSelectedCount();
                     }
                 }
                 catch (Exception ex)

@@ -52,8 +52,9 @@ namespace ModManagerGUI
         /// </summary>
         private DispatcherTimer packStatusTimer;
         /// <summary>
-        /// Hide timer for save messages. It runs for 2 seconds, against 3 for packStatusTimer, and
-        /// is stopped by the other status methods for the same reason.
+        /// Hide timer for save messages. It runs for 2 seconds (3 from the parameterless
+        /// ShowSaveStatus), against 3 for packStatusTimer, and is stopped by the other status
+        /// methods for the same reason.
         /// </summary>
         private DispatcherTimer saveStatusTimer;
         /// <summary>
@@ -1369,6 +1370,14 @@ namespace ModManagerGUI
                 // drops that share a middle part therefore target the same folder and trigger the
                 // overwrite prompt.
                 string modDirName = ExtractSuffixFromModName(fullModName);
+                // 中间部分为空或只有点时，目标会落在mods目录本身或其上级
+                if (modDirName.Trim('.', ' ').Length == 0)
+                {
+                    System.Windows.MessageBox.Show("无法获取MOD名称", "错误", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                    droppedFiles.Clear();
+                    UpdateDroppedFilesUI();
+                    return;
+                }
                 string modsFolder = Path.Combine(gameRootPath, "mods");
                 if (!Directory.Exists(modsFolder))
                 {
@@ -2300,7 +2309,7 @@ user.cfg=0
                         foreach (string file in files)
                         {
                             // A file that cannot be read is logged and skipped, and packing
-                            // continues with the rest.
+                            // continues with the rest; the pack is then reported as failed.
                             try
                             {
                                 string relativePath = GetRelativePath(modDirectory, file);
@@ -2338,6 +2347,10 @@ user.cfg=0
                         {
                             ShowPackStatus($"打包完成: {processed}/{totalFiles} 个文件", false);
                         });
+
+                        // 有文件未能打包时不算成功
+                        if (processed < totalFiles)
+                            return false;
                     }
 
                     // 验证ZIP文件是否创建成功
@@ -3077,8 +3090,6 @@ user.cfg=0
             {
                 cmbModSelector.SelectedIndex = 0;
             }
-            // Adds another pair of focus and wheel handlers on every rebuild.
-            SetupComboBoxMouseWheelSupport(cmbModSelector);
         }
 
         /// <summary>
@@ -3371,8 +3382,8 @@ user.cfg=0
         }
 
         /// <summary>
-        /// Saves to the first *.ini found in the folder, in file-system order, or to base.ini when
-        /// there is none. The whole file is rewritten from the form.
+        /// Saves to the folder's own <folder>.ini, the file LoadModConfig reads (base.ini for the
+        /// base folder). The whole file is rewritten from the form.
         /// </summary>
         private void BtnSaveModConfig_Click(object sender, RoutedEventArgs e)
         {
@@ -3384,8 +3395,7 @@ user.cfg=0
 
             try
             {
-                string[] iniFiles = Directory.GetFiles(currentModPath, "*.ini");
-                string iniPath = iniFiles.Length > 0 ? iniFiles[0] : Path.Combine(currentModPath, "base.ini");
+                string iniPath = Path.Combine(currentModPath, Path.GetFileName(currentModPath) + ".ini");
 
                 SaveModConfig(iniPath);
                 System.Windows.MessageBox.Show("配置保存成功！", "成功", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
@@ -3461,7 +3471,7 @@ user.cfg=0
         }
 
         /// <summary>
-        /// Both directions first save the current form to the folder's first ini, then switch the
+        /// Both directions first save the current form to the folder's own ini, then switch the
         /// panel. Opening sets the height to 980 and builds the combo boxes; closing returns to 600
         /// and clears them. A save error is shown but does not stop the toggle.
         /// </summary>
@@ -3475,8 +3485,7 @@ user.cfg=0
 
                     if (!string.IsNullOrEmpty(currentModPath))
                     {
-                        string[] iniFiles = Directory.GetFiles(currentModPath, "*.ini");
-                        string iniPath = iniFiles.Length > 0 ? iniFiles[0] : Path.Combine(currentModPath, "base.ini");
+                        string iniPath = Path.Combine(currentModPath, Path.GetFileName(currentModPath) + ".ini");
                         SaveModConfig(iniPath);
                         ShowSaveStatus("保存成功！", true);
                     }
@@ -3499,8 +3508,7 @@ user.cfg=0
 
                     if (!string.IsNullOrEmpty(currentModPath))
                     {
-                        string[] iniFiles = Directory.GetFiles(currentModPath, "*.ini");
-                        string iniPath = iniFiles.Length > 0 ? iniFiles[0] : Path.Combine(currentModPath, "base.ini");
+                        string iniPath = Path.Combine(currentModPath, Path.GetFileName(currentModPath) + ".ini");
                         SaveModConfig(iniPath);
                         ShowSaveStatus("保存成功！", true);
                     }
@@ -3580,8 +3588,7 @@ user.cfg=0
 
                 if (!string.IsNullOrEmpty(currentModPath))
                 {
-                    string[] iniFiles = Directory.GetFiles(currentModPath, "*.ini");
-                    string iniPath = iniFiles.Length > 0 ? iniFiles[0] : Path.Combine(currentModPath, "base.ini");
+                    string iniPath = Path.Combine(currentModPath, Path.GetFileName(currentModPath) + ".ini");
                     SaveModConfig(iniPath);
                     ShowSaveStatus();
                 }
@@ -4040,9 +4047,9 @@ user.cfg=0
 
         /// <summary>
         /// Only shows the border and leaves its current text. It also queues a selector rebuild at
-        /// Background priority, so a renamed title appears in the list. Each call starts a timer
-        /// kept only in this closure, so the other status methods cannot stop it; it collapses the
-        /// border after 3 seconds.
+        /// Background priority, so a renamed title appears in the list. Each call keeps its timer in
+        /// saveStatusTimer, so the other status methods stop it; it collapses the border after 3
+        /// seconds.
         /// </summary>
         private void ShowSaveStatus()
         {
@@ -4083,7 +4090,8 @@ user.cfg=0
                 }
             }), System.Windows.Threading.DispatcherPriority.Background);
 
-            DispatcherTimer timer = new DispatcherTimer();
+            saveStatusTimer?.Stop();
+            DispatcherTimer timer = saveStatusTimer = new DispatcherTimer();
             timer.Interval = TimeSpan.FromSeconds(3);
             timer.Tick += (s, e) =>
             {

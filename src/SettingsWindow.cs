@@ -521,7 +521,7 @@ namespace ModManagerGUI
                 hitObject = VisualTreeHelper.GetParent(hitObject);
             }
 
-            if (targetComboBox != null && targetComboBox.IsEnabled && targetComboBox.Items.Count > 0)
+            if (targetComboBox != null && targetComboBox.IsEnabled && targetComboBox.Items.Count > 0 && !targetComboBox.IsDropDownOpen)
             {
                 HandleComboBoxWheelScroll(targetComboBox, e.Delta);
                 e.Handled = true;
@@ -544,7 +544,7 @@ namespace ModManagerGUI
         private void ComboBox_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
             ComboBox comboBox = sender as ComboBox;
-            if (comboBox != null && comboBox.IsEnabled && comboBox.Items.Count > 0)
+            if (comboBox != null && comboBox.IsEnabled && comboBox.Items.Count > 0 && !comboBox.IsDropDownOpen)
             {
                 HandleComboBoxWheelScroll(comboBox, e.Delta);
                 e.Handled = true; // 防止事件冒泡
@@ -590,14 +590,8 @@ namespace ModManagerGUI
             // 应用新的选择
             if (newIndex >= 0 && newIndex < comboBox.Items.Count)
             {
+                // 设置SelectedIndex本身会触发SelectionChanged事件
                 comboBox.SelectedIndex = newIndex;
-
-                // 手动触发SelectionChanged事件，确保其他逻辑能正常执行
-                comboBox.RaiseEvent(new SelectionChangedEventArgs(
-                    Selector.SelectionChangedEvent,
-                    new List<object>(),
-                    new List<object>()));
-
             }
         }
 
@@ -950,8 +944,8 @@ namespace ModManagerGUI
                 ResolutionComboBox.Items.Clear();
 
                 // 获取当前系统分辨率
-                int systemWidth = (int)SystemParameters.PrimaryScreenWidth;
-                int systemHeight = (int)SystemParameters.PrimaryScreenHeight;
+                int systemWidth = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
+                int systemHeight = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
 
                 // 构建当前分辨率字符串
                 string currentResolution = $"{systemWidth} x {systemHeight}";
