@@ -534,7 +534,8 @@ namespace ModManagerGUI
                     border.ClearValue(Border.BorderThicknessProperty);
                 }
 
-                if (!e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
+                // 正在创建时不接受拖放
+                if (_isCreating || !e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
                     return;
 
                 var droppedPaths = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
@@ -581,16 +582,15 @@ namespace ModManagerGUI
                         else if (normalizedPath.StartsWith(existingNormalized + Path.DirectorySeparatorChar,
                                  StringComparison.OrdinalIgnoreCase))
                         {
-                            _selectedItems.Remove(existingItem);
+                            shouldAdd = false;
                             break;
                         }
 
-                        // 当前路径是已有项目的子目录
+                        // 当前路径是已有项目的父目录，已有的子项目由它包含
                         else if (existingNormalized.StartsWith(normalizedPath + Path.DirectorySeparatorChar,
                                  StringComparison.OrdinalIgnoreCase))
                         {
-                            shouldAdd = false;
-                            break;
+                            _selectedItems.Remove(existingItem);
                         }
                     }
 
@@ -1114,11 +1114,15 @@ namespace ModManagerGUI
                 var entries = new List<PvkFileEntry>();
                 var addedFilePaths = new Dictionary<string, PvkFileEntry>(StringComparer.OrdinalIgnoreCase);
 
-                // 计算基础目录（如果有单个文件夹被选择）
+                // 计算基础目录（单个文件夹为其本身，多个项目为公共父目录）
                 string baseDirectory = "";
                 if (_selectedItems.Count == 1 && Directory.Exists(_selectedItems[0]))
                 {
                     baseDirectory = _selectedItems[0];
+                }
+                else if (_selectedItems.Count > 1)
+                {
+                    baseDirectory = FindCommonParentDirectory(_selectedItems) ?? "";
                 }
 
                 foreach (string filePath in SelectedFiles)
@@ -1494,7 +1498,8 @@ namespace ModManagerGUI
             string common = dirs[0];
             for (int i = 1; i < dirs.Count; i++)
             {
-                while (!dirs[i].StartsWith(common, StringComparison.OrdinalIgnoreCase))
+                while (!(dirs[i].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(
+                           common.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     common = Path.GetDirectoryName(common);
                     if (string.IsNullOrEmpty(common))
@@ -1513,8 +1518,8 @@ namespace ModManagerGUI
                                 $"保存路径: {savePath}\n" +
                                 $"文件数量: {fileCount}\n" +
                                 $"基础目录: {baseDirectory ?? "无"}\n" +
-                                $"PVK名称: {PVKName}\n" +
-                                $"版本: {Version}\n" +
+                                $"PVK名称: {Dispatcher.Invoke(() => PVKName)}\n" +
+                                $"版本: {Dispatcher.Invoke(() => Version)}\n" +
                                 $"------------------------\n";
 
                 // 保存到日志文件

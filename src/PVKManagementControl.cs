@@ -605,6 +605,7 @@ namespace ModManagerGUI
             try
             {
                 _cancellationTokenSource?.Cancel();
+                cancellationTokenSource?.Cancel();
                 _pvkOperationModule.CancelCurrentOperation();
                 UpdateProgress(0, "操作已取消...");
 
@@ -863,7 +864,7 @@ namespace ModManagerGUI
                 // 统一格式：所有文件都以文件夹名称开头，根目录文件也一样
                 for (int i = 0; i < allFiles.Length; i++)
                 {
-                    if (cancellationToken.IsCancellationRequested) break;
+                    cancellationToken.ThrowIfCancellationRequested();
 
                     string filePath = allFiles[i];
                     if (File.Exists(filePath))
@@ -930,7 +931,7 @@ namespace ModManagerGUI
                 }
                 Console.WriteLine($"=== 结束 ===\n");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 MessageBox.Show($"收集文件失败: {ex.Message}", "错误",
                               MessageBoxButton.OK, MessageBoxImage.Error);
@@ -1409,8 +1410,12 @@ namespace ModManagerGUI
                 // 2. 验证LKey是否为默认密钥
                 if (string.IsNullOrEmpty(lkey) || lkey == "123456")
                 {
-                    MessageBox.Show("必须设置有效的加载密钥(Lkey)才能编辑PVK文件。\n\n当前使用的是默认密钥，可能无法正确解密文件。\n\n是否立即打开PVK设置配置密钥？",
-                                  "安全验证", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                    if (MessageBox.Show("必须设置有效的加载密钥(Lkey)才能编辑PVK文件。\n\n当前使用的是默认密钥，可能无法正确解密文件。\n\n是否立即打开PVK设置配置密钥？",
+                                  "安全验证", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes &&
+                        Window.GetWindow(this) is ModManagerWindow ownerWindow)
+                    {
+                        ownerWindow.tabMain.SelectedIndex = 2; // PVK密钥页
+                    }
                     return;
                 }
 
@@ -1718,8 +1723,12 @@ namespace ModManagerGUI
 
                 if (string.IsNullOrEmpty(lkey) || lkey == "123456")
                 {
-                    MessageBox.Show("必须设置有效的加载密钥(Lkey)才能编辑PVK文件。\n\n当前使用的是默认密钥，可能无法正确解密文件。\n\n是否立即打开PVK设置配置密钥？",
-                                  "安全验证", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                    if (MessageBox.Show("必须设置有效的加载密钥(Lkey)才能编辑PVK文件。\n\n当前使用的是默认密钥，可能无法正确解密文件。\n\n是否立即打开PVK设置配置密钥？",
+                                  "安全验证", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes &&
+                        Window.GetWindow(this) is ModManagerWindow ownerWindow)
+                    {
+                        ownerWindow.tabMain.SelectedIndex = 2; // PVK密钥页
+                    }
                     return;
                 }
 
@@ -2082,7 +2091,8 @@ namespace ModManagerGUI
             $"name={cleanName}",
             $"version={cleanVersion}",
             $"author={cleanAuthor}",
-            $"info={cleanInfo}"
+            $"info={cleanInfo}",
+            $"type={cleanType}"
         };
 
                 // 使用带BOM的UTF-8编码
@@ -2447,7 +2457,7 @@ namespace ModManagerGUI
 
                 return success;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 Console.WriteLine($"创建PVK失败 {Path.GetFileName(folderPath)}: {ex.Message}");
                 Console.WriteLine($"堆栈跟踪: {ex.StackTrace}");
@@ -2845,13 +2855,17 @@ namespace ModManagerGUI
 
                 var creator = new PvkCreator();
 
+                // 原包先移为备份，新包写成功后再删除，失败时还原
+                string backupPath = pvkPath + ".bak";
                 if (File.Exists(pvkPath))
                 {
-                    File.Delete(pvkPath);
+                    File.Delete(backupPath);
+                    File.Move(pvkPath, backupPath);
                 }
 
                 if (creator.CreatePvkFile(pvkPath, updatedFiles, config, Path.GetDirectoryName(pvkPath), false))
                 {
+                    File.Delete(backupPath);
                     UpdateProgress(100, "保存并重新打包完成");
                     await Task.Delay(500);
                     HideProgress();
@@ -2864,6 +2878,11 @@ namespace ModManagerGUI
                 }
                 else
                 {
+                    if (File.Exists(backupPath))
+                    {
+                        File.Delete(pvkPath);
+                        File.Move(backupPath, pvkPath);
+                    }
                     HideProgress();
                     MessageBox.Show("重新打包失败", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
@@ -2902,14 +2921,16 @@ namespace ModManagerGUI
 
             foreach (var file in originalFiles)
             {
-                if (file.FileName.EndsWith(".ini", StringComparison.OrdinalIgnoreCase))
+                if (file.FileName.Equals(pvkName + ".ini", StringComparison.OrdinalIgnoreCase))
                 {
+                    // 表单没有类型字段，沿用包内原有的类型
+                    string iniText = newIniContent + $"type={ParseIniContent(Encoding.UTF8.GetString(file.Data)).Type ?? "0"}{Environment.NewLine}";
                     var iniEntry = new PvkFileEntry
                     {
                         FileName = file.FileName,
                         FilePath = file.FilePath,
-                        Data = Encoding.UTF8.GetBytes(newIniContent),
-                        FileSize = (uint)Encoding.UTF8.GetByteCount(newIniContent),
+                        Data = Encoding.UTF8.GetBytes(iniText),
+                        FileSize = (uint)Encoding.UTF8.GetByteCount(iniText),
                         Timestamp = (ulong)DateTime.Now.ToFileTime(),
                         Flags = file.Flags
                     };
@@ -3353,6 +3374,7 @@ namespace ModManagerGUI
                 catch (Exception ex)
                 {
                     Console.WriteLine($"回车键保存异常: {ex.Message}");
+                    MessageBox.Show($"保存失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -3373,9 +3395,7 @@ namespace ModManagerGUI
             StringBuilder sb = new StringBuilder();
             foreach (char c in text)
             {
-                if ((c >= 32 && c <= 126) ||
-                    (c >= 0x4E00 && c <= 0x9FFF) ||
-                    (c >= 0x3400 && c <= 0x4DBF) ||
+                if (!char.IsControl(c) ||
                     c == '\r' || c == '\n' || c == '\t')
                 {
                     sb.Append(c);
@@ -3772,7 +3792,7 @@ namespace ModManagerGUI
                 return ~crc;
             }
 
-            public static bool EncryptDecryptData(byte[] data, string key, byte[] salt)
+            public static bool EncryptDecryptData(ref byte[] data, string key, byte[] salt)
             {
                 try
                 {

@@ -35,7 +35,7 @@ MessageBox.Show("PVK文件不存在", "错误", MessageBoxButton.OK, MessageBoxI
 return entries;
 }
 
-using var fileStream = new FileStream(pvkPath, FileMode.Open);
+using var fileStream = new FileStream(pvkPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 using var reader = new BinaryReader(fileStream);
 
 // 读取文件头
@@ -141,6 +141,7 @@ return entries;
 catch (Exception ex)
 {
 MessageBox.Show($"加载PVK文件失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+entries.Clear(); // 部分读取的条目不可用
 return entries;
 }
 }

@@ -150,6 +150,7 @@ namespace ModManagerGUI.PVKModules
         {
             if (!Directory.Exists(_currentBrowserPath)) return;
 
+            StopFileWatcher();
             try
             {
                 _fileWatcher = new FileSystemWatcher
@@ -437,8 +438,14 @@ namespace ModManagerGUI.PVKModules
             {
                 if (selectedItem.IsDirectory)
                 {
-                    if (selectedItem.Name == "[..]")
+                    if (selectedItem.Name == "[..]" && _directoryStack.Count > 0)
                         NavigateBack();
+                    else if (selectedItem.Name == "[..]")
+                    {
+                        // 没有历史时直接进入上级目录
+                        UpdateWatcherPath(selectedItem.FullPath);
+                        RefreshFileList();
+                    }
                     else
                         NavigateToFolder(selectedItem.FullPath);
                 }

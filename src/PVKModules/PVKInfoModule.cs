@@ -235,8 +235,8 @@ namespace ModManagerGUI.PVKModules
 
                 string[] lines = null;
                 var encodings = new[] {
-                    new UTF8Encoding(false),
-                    Encoding.UTF8,
+                    new UTF8Encoding(false, true),
+                    new UTF8Encoding(true, true),
                     Encoding.Default,
                     Encoding.GetEncoding("GB2312"),
                     Encoding.GetEncoding("GBK"),
@@ -408,10 +408,15 @@ namespace ModManagerGUI.PVKModules
                         Console.WriteLine("回车键保存PVK文件基本信息: " + editingContext.OriginalPvkPath);
                     }
                 }
+                else
+                {
+                    await SaveToCurrentPath();
+                }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("保存到编辑上下文失败: " + ex.Message);
+                throw;
             }
         }
 
@@ -433,6 +438,7 @@ namespace ModManagerGUI.PVKModules
             catch (Exception ex)
             {
                 Console.WriteLine("保存到当前路径失败: " + ex.Message);
+                throw;
             }
         }
 
@@ -457,6 +463,7 @@ namespace ModManagerGUI.PVKModules
             catch (Exception ex)
             {
                 Console.WriteLine("回车键保存失败: " + ex.Message);
+                throw;
             }
         }
 
@@ -607,9 +614,7 @@ namespace ModManagerGUI.PVKModules
             var cleaned = new StringBuilder();
             foreach (char c in text)
             {
-                if ((c >= 32 && c <= 126) ||
-                    (c >= 0x4E00 && c <= 0x9FFF) ||
-                    (c >= 0x3400 && c <= 0x4DBF) ||
+                if (!char.IsControl(c) ||
                     c == '\r' || c == '\n' || c == '\t')
                 {
                     cleaned.Append(c);
@@ -635,14 +640,7 @@ namespace ModManagerGUI.PVKModules
             if (string.IsNullOrEmpty(value))
                 return "";
 
-            int commentIndex = value.IndexOf(';');
-            if (commentIndex >= 0)
-                value = value.Substring(0, commentIndex);
-
-            commentIndex = value.IndexOf('#');
-            if (commentIndex >= 0)
-                value = value.Substring(0, commentIndex);
-
+            // 注释只在行首（读取时已跳过），值中的;和#是正文
             value = CleanTextForIni(value.Trim());
 
             return value;

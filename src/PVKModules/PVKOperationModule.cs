@@ -979,7 +979,7 @@ namespace ModManagerGUI.PVKModules
 
                 for (int i = 0; i < allFiles.Length; i++)
                 {
-                    if (cancellationToken.IsCancellationRequested) break;
+                    cancellationToken.ThrowIfCancellationRequested();
 
                     string filePath = allFiles[i];
                     if (File.Exists(filePath))
@@ -1030,8 +1030,9 @@ namespace ModManagerGUI.PVKModules
                         }
                         catch (Exception ex)
                         {
-                            // 记录错误但继续处理
+                            // 记录错误并中止，不打包缺少文件的PVK
                             Console.WriteLine($"读取文件失败 {filePath}: {ex.Message}");
+                            throw;
                         }
                     }
                 }
@@ -1051,6 +1052,7 @@ namespace ModManagerGUI.PVKModules
             catch (Exception ex)
             {
                 Console.WriteLine($"收集文件失败: {ex.Message}");
+                throw;
             }
             return files;
         }
