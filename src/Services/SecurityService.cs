@@ -33,16 +33,16 @@ namespace ModManagerGUI.Services
             keyBytes.AddRange(salt);
 
             // 调试输出
-            Console.WriteLine("=== C# CalculateLoadKeyHash 修复版本 ===");
+            Console.WriteLine("=== CalculateLoadKeyHash ===");
             Console.WriteLine($"Lkey长度: {loadKey.Length}");
 
             // 生成32字节哈希
             for (int i = 0; i < 32; i++)
             {
-                output[i] = (byte)(0);
+                output[i] = 0;
                 for (int j = 0; j < keyBytes.Count; j++)
                 {
-                    byte sum = (byte)((keyBytes[j]) * (i + 1) + j % 256);
+                    byte sum = (byte)(keyBytes[j] * (i + 1) + j % 256);
                     output[i] = (byte)(output[i] ^ sum);
                 }
             }
@@ -67,14 +67,14 @@ namespace ModManagerGUI.Services
             keyBytes.AddRange(salt);
 
             // 调试输出
-            Console.WriteLine("=== C# CalculateDecryptKeyHash 修复版本 ===");
+            Console.WriteLine("=== CalculateDecryptKeyHash ===");
             Console.WriteLine($"Ckey长度: {decryptKey.Length}");
             Console.WriteLine($"加盐后密钥总长度: {keyBytes.Count}");
 
             // 生成32字节哈希
             for (int i = 0; i < 32; i++)
             {
-                output[i] = (byte)(0);
+                output[i] = 0;
                 for (int j = 0; j < keyBytes.Count; j++)
                 {
                     byte sum = (byte)(keyBytes[j] + i * j + keyBytes.Count % 256);
@@ -99,7 +99,7 @@ namespace ModManagerGUI.Services
             {
                 for (int j = 0; j < 32; j++)
                 {
-                    keyBytes[j] = (byte)(0);
+                    keyBytes[j] = 0;
                     for (int k = 0; k < currentKey.Length; k++)
                     {
                         keyBytes[j] = (byte)(keyBytes[j] ^ (currentKey[k] + salt[j % salt.Length] + i + j + k));

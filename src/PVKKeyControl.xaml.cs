@@ -66,7 +66,6 @@ namespace ModManagerGUI
         public PVKKeyControl()
         {
             InitializeComponent();
-            _instance = this;
             lock (_lock)
             {
                 _instance = this;
@@ -1343,7 +1342,7 @@ namespace ModManagerGUI
 
             // 密钥管理一级菜单和按钮
             var txtKeyManagementTitle = this.FindName("txtKeyManagementTitle") as TextBlock;
-            var btnImportKey = this.FindName("btnImportKey") as Button;
+            var btnSaveKey = this.FindName("btnSaveKey") as Button;
             var btnResetKey = this.FindName("btnResetKey") as Button;
 
 
@@ -1362,8 +1361,8 @@ namespace ModManagerGUI
                 if (txtKeyManagementTitle != null)
                     txtKeyManagementTitle.Visibility = Visibility.Collapsed;
 
-                if (btnImportKey != null)
-                    btnImportKey.Visibility = Visibility.Collapsed;
+                if (btnSaveKey != null)
+                    btnSaveKey.Visibility = Visibility.Collapsed;
 
                 if (btnResetKey != null)
                     btnResetKey.Visibility = Visibility.Collapsed;
@@ -1385,8 +1384,8 @@ namespace ModManagerGUI
                 if (txtKeyManagementTitle != null)
                     txtKeyManagementTitle.Visibility = Visibility.Visible;
 
-                if (btnImportKey != null)
-                    btnImportKey.Visibility = Visibility.Visible;
+                if (btnSaveKey != null)
+                    btnSaveKey.Visibility = Visibility.Visible;
 
                 if (btnResetKey != null)
                     btnResetKey.Visibility = Visibility.Visible;

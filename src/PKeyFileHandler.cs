@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using ModManagerGUI; // 添加这个using语句来引用主命名空间
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -610,9 +609,8 @@ namespace ModManagerGUI
                 using (var aes = Aes.Create())
                 {
                     // 使用静态加密密钥
-                    byte[] keyBytes = EncryptionKey;
                     byte[] tempKey = new byte[16];
-                    Array.Copy(keyBytes, 0, tempKey, 0, 16);
+                    Array.Copy(EncryptionKey, 0, tempKey, 0, 16);
                     aes.Key = tempKey;
                     aes.Mode = CipherMode.CBC;
                     aes.Padding = PaddingMode.PKCS7;
@@ -661,21 +659,20 @@ namespace ModManagerGUI
                 using (var aes = Aes.Create())
                 {
                     // 使用静态加密密钥
-                    byte[] keyBytes = EncryptionKey;
                     byte[] tempKey = new byte[16];
-                    Array.Copy(keyBytes, 0, tempKey, 0, 16);
+                    Array.Copy(EncryptionKey, 0, tempKey, 0, 16);
                     aes.Key = tempKey;
                     aes.Mode = CipherMode.CBC;
                     aes.Padding = PaddingMode.PKCS7;
 
                     // 从加密数据中提取IV
-                    byte[] iv = new byte[16];
-                    Array.Copy(encryptedBytes, 0, iv, 0, 16);
+                    byte[] iv = new byte[IV_SIZE];
+                    Array.Copy(encryptedBytes, 0, iv, 0, IV_SIZE);
                     aes.IV = iv;
 
                     // 提取加密数据
-                    byte[] cipherBytes = new byte[encryptedBytes.Length - 16];
-                    Array.Copy(encryptedBytes, 16, cipherBytes, 0, cipherBytes.Length);
+                    byte[] cipherBytes = new byte[encryptedBytes.Length - IV_SIZE];
+                    Array.Copy(encryptedBytes, IV_SIZE, cipherBytes, 0, cipherBytes.Length);
 
                     using (var decryptor = aes.CreateDecryptor())
                     using (var ms = new MemoryStream(cipherBytes))
