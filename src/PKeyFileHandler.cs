@@ -75,7 +75,7 @@ namespace ModManagerGUI
             }
         }
 
-        #region PKEY文件管理 - 统一方法
+        #region PKEY文件管理
         /// <summary>
         /// 获取指定MOD的PKEY文件路径
         /// </summary>
@@ -101,7 +101,7 @@ namespace ModManagerGUI
         }
 
         /// <summary>
-        /// 保存PKEY文件（统一方法）
+        /// 保存PKEY文件
         /// </summary>
         public static bool SavePKeyFile(string modName, Dictionary<string, PvkKeyPair> keyData, string creatorUsername = null, string creatorAccountId = null)
         {
@@ -189,7 +189,7 @@ namespace ModManagerGUI
             }
         }
         /// <summary>
-        /// 加载PKEY文件（统一方法）
+        /// 加载PKEY文件
         /// </summary>
         public static Dictionary<string, PvkKeyPair> LoadPKeyFile(string modName, string currentUsername = null, string currentAccountId = null, bool isAdmin = false)
         {
