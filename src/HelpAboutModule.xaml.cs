@@ -7,13 +7,13 @@ namespace ModManagerGUI {
         private void SetupButtonHoverSwitching() { 
             this.Loaded += (s, e) => { 
                 AddButtonHoverEvent(btnHelpHome, "Welcome"); 
-                AddButtonHoverEvent(btnHelpTutorial1, "Tutorial"); 
-                AddButtonHoverEvent(btnHelpFAQ1, "FAQ"); 
-                AddButtonHoverEvent(btnHelpTroubleshooting1, "Troubleshooting"); 
-                AddButtonHoverEvent(btnHelpChangelog1, "Changelog"); 
-                AddButtonHoverEvent(btnHelpAbout1, "About"); 
-                AddButtonHoverEvent(btnSponsor1, "Sponsor"); 
-                AddButtonHoverEvent(btnFeedback1, "Feedback"); 
+                AddButtonHoverEvent(btnHelpTutorial, "Tutorial"); 
+                AddButtonHoverEvent(btnHelpFAQ, "FAQ"); 
+                AddButtonHoverEvent(btnHelpTroubleshooting, "Troubleshooting"); 
+                AddButtonHoverEvent(btnHelpChangelog, "Changelog"); 
+                AddButtonHoverEvent(btnHelpAbout, "About"); 
+                AddButtonHoverEvent(btnSponsor, "Sponsor"); 
+                AddButtonHoverEvent(btnFeedback, "Feedback"); 
             }; 
         } 
         private void AddButtonHoverEvent(Button button, string contentName) { 

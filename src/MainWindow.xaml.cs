@@ -11,7 +11,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Windows.Media.Animation;
-using ModManagerGUI;
 
 namespace ModManagerGUI
 {

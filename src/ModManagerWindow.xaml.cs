@@ -493,17 +493,6 @@ namespace ModManagerGUI
                 // 对于Visual类型的元素，使用VisualTreeHelper
                 if (originalSource is Visual || originalSource is System.Windows.Media.Media3D.Visual3D)
                 {
-                    // 对于Visual类型的元素，检查更详细的类型
-                    Type originalType = null;
-                    try
-                    {
-                        originalType = originalSource.GetType();
-                    }
-                    catch
-                    {
-                        break;
-                    }
-
                     // 检查是否是可滚动控件
                     if (originalSource is ScrollViewer ||
                         originalSource is System.Windows.Controls.Primitives.ScrollBar ||
@@ -730,22 +719,21 @@ namespace ModManagerGUI
         }
 
         /// <summary>
-        /// The type parameter is named TabItem, but it is the generic type, not the WPF class.
-        /// Starting with the hit element itself, the method returns the nearest element of that
-        /// type, or null when it reaches the root.
+        /// Starting with the hit element itself, the method returns the nearest element of type T,
+        /// or null when it reaches the root.
         /// </summary>
-        private TabItem FindVisualParent<TabItem>(DependencyObject child) where TabItem : DependencyObject
+        private T FindVisualParent<T>(DependencyObject child) where T : DependencyObject
         {
             while (child != null)
             {
-                TabItem parent = child as TabItem;
+                T parent = child as T;
                 if (parent != null)
                     return parent;
 
                 child = VisualTreeHelper.GetParent(child);
             }
 
-            return default(TabItem);
+            return default(T);
         }
         /// <summary>
         /// Recursively attaches the focus-and-wheel handlers to every combo box already in the

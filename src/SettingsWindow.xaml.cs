@@ -65,7 +65,7 @@ namespace ModManagerGUI
                 SaveRAMSettingToRegistry(ramValue);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默失败，不弹窗
             }
@@ -88,12 +88,6 @@ namespace ModManagerGUI
                             // 直接保存数值到注册表（MB值）
                             subKey.SetValue("MaxMemoryMB", ramValue, Microsoft.Win32.RegistryValueKind.DWord);
 
-                            // 验证保存是否成功
-                            var savedValue = subKey.GetValue("MaxMemoryMB");
-                            if (savedValue != null)
-                            {
-                                var verifyValue = Convert.ToInt32(savedValue);
-                            }
                         }
                         else
                         {
@@ -280,7 +274,7 @@ namespace ModManagerGUI
             {
                 string settingValue = "1"; // 默认值
 
-                var selectedItem = TABstartup?.SelectedItem as ComboBoxItem;
+                var selectedItem = cmbStartupTab?.SelectedItem as ComboBoxItem;
                 if (selectedItem != null)
                 {
                     settingValue = selectedItem.Tag?.ToString() ?? "1";
@@ -300,7 +294,7 @@ namespace ModManagerGUI
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默失败，不弹窗
             }
@@ -313,7 +307,7 @@ namespace ModManagerGUI
         {
             try
             {
-                if (TABstartup == null) return;
+                if (cmbStartupTab == null) return;
 
                 // 从注册表读取设置
                 string registryKey = @"Software\MeteorModManager";
@@ -330,7 +324,7 @@ namespace ModManagerGUI
                             string valueToSet = numericValue.ToString(); // 直接使用数值字符串
 
                             // 在ComboBox中查找对应的项
-                            foreach (ComboBoxItem item in TABstartup.Items)
+                            foreach (ComboBoxItem item in cmbStartupTab.Items)
                             {
                                 if (item.Tag?.ToString() == valueToSet)
                                 {
@@ -346,7 +340,7 @@ namespace ModManagerGUI
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 加载失败时使用默认值
             }
@@ -456,7 +450,7 @@ namespace ModManagerGUI
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默失败，不弹窗
             }
@@ -497,7 +491,7 @@ namespace ModManagerGUI
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -797,7 +791,7 @@ namespace ModManagerGUI
                 ApplyConfigIniToUI(configDict);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 SetDefaultConfigValues();
             }
@@ -864,7 +858,7 @@ namespace ModManagerGUI
 
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -905,7 +899,7 @@ namespace ModManagerGUI
 
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -934,7 +928,7 @@ namespace ModManagerGUI
         }
 
         /// <summary>
-        /// 加载系统分辨率 - 改进版本
+        /// 加载系统分辨率
         /// </summary>
         private void LoadSystemResolutions()
         {
@@ -955,9 +949,6 @@ namespace ModManagerGUI
         {
             currentResolution // 首先添加当前系统分辨率
         };
-
-                // 添加一些常见分辨率（作为备选）
-                var systemScreen = System.Windows.Forms.Screen.PrimaryScreen;
 
                 // 定义常见分辨率（按优先级排序）
                 string[] commonResolutionsList = new string[]
@@ -1027,7 +1018,7 @@ namespace ModManagerGUI
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
                 // 添加默认常用分辨率
@@ -1078,7 +1069,7 @@ namespace ModManagerGUI
             {
                 string settingValue = "0"; // 默认值
 
-                var selectedItem = callexe?.SelectedItem as ComboBoxItem;
+                var selectedItem = cmbCallExe?.SelectedItem as ComboBoxItem;
                 if (selectedItem != null)
                 {
                     settingValue = selectedItem.Tag?.ToString() ?? "0";
@@ -1098,7 +1089,7 @@ namespace ModManagerGUI
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默失败，不弹窗
             }
@@ -1111,7 +1102,7 @@ namespace ModManagerGUI
         {
             try
             {
-                if (callexe == null) return;
+                if (cmbCallExe == null) return;
 
                 // 从注册表读取设置
                 string registryKey = @"Software\MeteorModManager";
@@ -1127,7 +1118,7 @@ namespace ModManagerGUI
                             int numericValue = Convert.ToInt32(regValue);
                             string valueToSet = numericValue.ToString();
 
-                            foreach (ComboBoxItem item in callexe.Items)
+                            foreach (ComboBoxItem item in cmbCallExe.Items)
                             {
                                 if (item.Tag?.ToString() == valueToSet)
                                 {
@@ -1139,7 +1130,7 @@ namespace ModManagerGUI
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -1201,7 +1192,7 @@ namespace ModManagerGUI
 
                 File.WriteAllLines(configFilePath, sb, Encoding.UTF8);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默失败，不弹窗
             }
@@ -1244,7 +1235,7 @@ namespace ModManagerGUI
                 File.WriteAllText(configPath, configContent, Encoding.UTF8);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默失败，不弹窗
             }
