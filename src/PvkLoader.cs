@@ -7,7 +7,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Threading;
 using ModManagerGUI.Services;
-using ModManagerGUI;
 
 namespace ModManagerGUI
 {
@@ -16,12 +15,12 @@ namespace ModManagerGUI
 /// </summary>
 public class PvkLoader
 {
-private SecurityService? security = new SecurityService();
+private SecurityService security = new SecurityService();
 
 /// <summary>
-/// 加载PVK文件 - 增强版本，支持Lkey作为打开条件，Ckey作为解密条件
+/// 加载PVK文件，支持Lkey作为打开条件，Ckey作为解密条件
 /// </summary>
-public List<PvkFileEntry> LoadPvkFile(string pvkPath, string? lkey, string? ckey, out bool loadKeyValid, out bool decryptKeyValid)
+public List<PvkFileEntry> LoadPvkFile(string pvkPath, string lkey, string ckey, out bool loadKeyValid, out bool decryptKeyValid)
 {
 loadKeyValid = false;
 decryptKeyValid = false;
@@ -149,7 +148,7 @@ return entries;
 /// <summary>
 /// 读取文件头
 /// </summary>
-private PvkFileHeader? ReadHeader(BinaryReader reader)
+private PvkFileHeader ReadHeader(BinaryReader reader)
 {
 try
 {
@@ -189,7 +188,7 @@ return null;
 /// <summary>
 /// 读取文件条目
 /// </summary>
-private PvkFileEntry? ReadFileEntry(BinaryReader reader)
+private PvkFileEntry ReadFileEntry(BinaryReader reader)
 {
 try
 {
@@ -226,7 +225,7 @@ return null;
 /// <summary>
 /// 读取文件数据
 /// </summary>
-private void ReadFileData(BinaryReader reader, PvkFileEntry entry, string? ckey, byte[] salt, bool decryptKeyValid)
+private void ReadFileData(BinaryReader reader, PvkFileEntry entry, string ckey, byte[] salt, bool decryptKeyValid)
 {
 try
 {

@@ -215,12 +215,12 @@ namespace ModManagerGUI.PVKModules
 
             try
             {
-                bool isAiStore = _currentBrowserPath.Contains(Path.GetTempPath());
+                bool isTempEditFolder = _currentBrowserPath.Contains(Path.GetTempPath());
 
                 // 创建原始项目列表：包含文件夹和文件
                 var allItems = new List<PVKManagementControl.PVKFileItem>();
 
-                if (_currentBrowserPath != _parent.CurrentModPath && !isAiStore)
+                if (_currentBrowserPath != _parent.CurrentModPath && !isTempEditFolder)
                 {
                     string parentPath = Directory.GetParent(_currentBrowserPath)?.FullName;
                     if (!string.IsNullOrEmpty(parentPath))
@@ -236,7 +236,7 @@ namespace ModManagerGUI.PVKModules
                 allItems.AddRange(GetFiles());
 
                 // 临时目录为空时添加提示项
-                if (isAiStore && allItems.Count == 0)
+                if (isTempEditFolder && allItems.Count == 0)
                 {
                     allItems.Add(CreateEmptyFolderItem());
                 }
@@ -387,7 +387,7 @@ namespace ModManagerGUI.PVKModules
             bool hasDirectory = selectedPaths.Any(p => Directory.Exists(p));
             bool hasPvkFile = selectedPaths.Any(p => File.Exists(p) && Path.GetExtension(p).ToLower() == ".pvk");
             bool singleSelection = selectedPaths.Count == 1;
-            bool isAiStore = _currentBrowserPath?.Contains(Path.GetTempPath()) ?? false;
+            bool isTempEditFolder = _currentBrowserPath?.Contains(Path.GetTempPath()) ?? false;
 
             foreach (MenuItem item in contextMenu.Items.OfType<MenuItem>())
             {
@@ -396,19 +396,19 @@ namespace ModManagerGUI.PVKModules
                 switch (header)
                 {
                     case "创建PVK":
-                        item.Visibility = !isAiStore && hasDirectory && singleSelection
+                        item.Visibility = !isTempEditFolder && hasDirectory && singleSelection
                             ? Visibility.Visible
                             : Visibility.Collapsed;
                         break;
 
                     case "编辑基本信息":
-                        item.Visibility = !isAiStore && (hasDirectory || hasPvkFile) && singleSelection
+                        item.Visibility = !isTempEditFolder && (hasDirectory || hasPvkFile) && singleSelection
                             ? Visibility.Visible
                             : Visibility.Collapsed;
                         break;
 
                     case "解压PVK":
-                        item.Visibility = !isAiStore && hasPvkFile && singleSelection
+                        item.Visibility = !isTempEditFolder && hasPvkFile && singleSelection
                             ? Visibility.Visible
                             : Visibility.Collapsed;
                         break;
@@ -417,7 +417,7 @@ namespace ModManagerGUI.PVKModules
                         item.Visibility = hasSelection
                             ? Visibility.Visible
                             : Visibility.Collapsed;
-                        item.IsEnabled = !isAiStore;
+                        item.IsEnabled = !isTempEditFolder;
                         break;
 
                     case "刷新":

@@ -9,11 +9,11 @@ namespace ModManagerGUI.PVKModules
 {
     public class PVKOperationModule
     {
-        // 事件使用 (string? 和 int)
-        public event EventHandler<string?>? ProgressStatusChanged;
-        public event EventHandler<int>? ProgressValueChanged;
-        public event EventHandler? OperationCompleted;
-        public event EventHandler? OperationCancelled;
+        // 事件使用 (string 和 int)
+        public event EventHandler<string> ProgressStatusChanged;
+        public event EventHandler<int> ProgressValueChanged;
+        public event EventHandler OperationCompleted;
+        public event EventHandler OperationCancelled;
 
         private PVKKeyControl _keyControl;
         private readonly PVKManagementControl _parent;
@@ -26,7 +26,7 @@ namespace ModManagerGUI.PVKModules
 
         // ==================== 直接使用pvkey文件的方法 ====================
 
-        private string? FindPvKeyFileInFolder(string folderPath, string modName)
+        private string FindPvKeyFileInFolder(string folderPath, string modName)
         {
             try
             {
@@ -50,7 +50,7 @@ namespace ModManagerGUI.PVKModules
                 }
 
                 // 如果当前文件夹没有，检查父文件夹
-                string? parentPath = Directory.GetParent(folderPath)?.FullName;
+                string parentPath = Directory.GetParent(folderPath)?.FullName;
                 if (!string.IsNullOrEmpty(parentPath) && Directory.Exists(parentPath))
                 {
                     string parentFolderName = Path.GetFileName(folderPath);
@@ -85,7 +85,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        private bool ValidatePvKeyFile(string pvKeyPath, string expectedModName, PVKKeyControl.AccountInfo? currentAccount, bool isAdmin)
+        private bool ValidatePvKeyFile(string pvKeyPath, string expectedModName, PVKKeyControl.AccountInfo currentAccount, bool isAdmin)
         {
             try
             {
@@ -104,7 +104,7 @@ namespace ModManagerGUI.PVKModules
                 }
 
                 // 解密内容
-                string? decryptedData = DecryptPvKeyContent(encryptedContent);
+                string decryptedData = DecryptPvKeyContent(encryptedContent);
                 if (string.IsNullOrEmpty(decryptedData))
                 {
                     System.Windows.MessageBox.Show("密钥配置文件解密失败", "密钥配置错误", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
@@ -121,11 +121,11 @@ namespace ModManagerGUI.PVKModules
                 Console.WriteLine("[ValidatePvKeyFile] 文件头验证通过");
 
                 // 验证作者信息
-                string? creator = ExtractCreatorFromData(decryptedData);
+                string creator = ExtractCreatorFromData(decryptedData);
                 Console.WriteLine($"[ValidatePvKeyFile] 文件创建者: {creator}");
 
                 // 验证.ini文件中的作者信息
-                string? iniAuthor = GetAuthorFromIniFile(Path.GetDirectoryName(pvKeyPath));
+                string iniAuthor = GetAuthorFromIniFile(Path.GetDirectoryName(pvKeyPath));
                 if (!string.IsNullOrEmpty(iniAuthor) && !string.IsNullOrEmpty(creator) &&
                     creator != "Unknown" && creator != "LegacyFile")
                 {
@@ -159,7 +159,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        private string? DecryptPvKeyContent(string encryptedContent)
+        private string DecryptPvKeyContent(string encryptedContent)
         {
             try
             {
@@ -214,7 +214,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        private string? ExtractCreatorFromData(string decryptedData)
+        private string ExtractCreatorFromData(string decryptedData)
         {
             try
             {
@@ -227,7 +227,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        private string? GetAuthorFromIniFile(string? folderPath)
+        private string GetAuthorFromIniFile(string folderPath)
         {
             try
             {
@@ -273,7 +273,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        private PvkKeyPair? GetKeysFromPvKeyFile(string? currentPath, string? modName, string? pvkEntryName)
+        private PvkKeyPair GetKeysFromPvKeyFile(string currentPath, string modName, string pvkEntryName)
         {
             try
             {
@@ -333,7 +333,7 @@ namespace ModManagerGUI.PVKModules
                 Console.WriteLine($"[成功] 加载 {keyData.Count} 个密钥条目");
 
                 // 查找匹配的PVK条目
-                PvkKeyPair? matchedPvk = null;
+                PvkKeyPair matchedPvk = null;
 
                 // 方法1: 精确匹配PVK名称
                 if (keyData.ContainsKey(pvkEntryName))
@@ -477,9 +477,9 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        // ==================== 新增的辅助方法 ====================
+        // ==================== 辅助方法 ====================
 
-        private string? GetPvKeyPathDirectly(string? modName)
+        private string GetPvKeyPathDirectly(string modName)
         {
             try
             {
@@ -518,7 +518,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        private string? DetermineModName(string folderPath)
+        private string DetermineModName(string folderPath)
         {
             try
             {
@@ -559,7 +559,7 @@ namespace ModManagerGUI.PVKModules
                 }
 
                 // 检查父目录是否有.ini文件
-                string? parentPath = Directory.GetParent(folderPath)?.FullName;
+                string parentPath = Directory.GetParent(folderPath)?.FullName;
                 if (!string.IsNullOrEmpty(parentPath))
                 {
                     string[] iniFiles = Directory.GetFiles(parentPath, "*.ini", SearchOption.TopDirectoryOnly);
@@ -581,7 +581,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        public PvkKeyPair? GetKeysForPvk(PvkKeyContext context)
+        public PvkKeyPair GetKeysForPvk(PvkKeyContext context)
         {
             try
             {
@@ -609,7 +609,7 @@ namespace ModManagerGUI.PVKModules
         // ==================== 核心操作方法 ====================
 
         public async Task<bool> CreatePVKFromFolderAsync(string folderPath, string pvkPath,
-            IProgress<int>? progress = null, CancellationToken cancellationToken = default)
+            IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -624,7 +624,7 @@ namespace ModManagerGUI.PVKModules
                 Console.WriteLine($"[PVK创建] PVK名称: {pvkName}, MOD名称: {modName}");
 
                 // 直接从.pvkey文件获取密钥
-                PvkKeyPair? keys = GetKeysFromPvKeyFile(folderPath, modName, pvkName);
+                PvkKeyPair keys = GetKeysFromPvKeyFile(folderPath, modName, pvkName);
 
                 if (keys == null)
                 {
@@ -685,7 +685,7 @@ namespace ModManagerGUI.PVKModules
         }
 
     public async Task<bool> ExtractPVKFileAsync(string pvkPath, string extractPath, 
-        IProgress<int>? progress = null, CancellationToken cancellationToken = default)
+        IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -746,7 +746,7 @@ namespace ModManagerGUI.PVKModules
         }
 
     public async Task<bool> EditPVKFileAsync(string pvkPath, 
-        IProgress<int>? progress = null, CancellationToken cancellationToken = default)
+        IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -818,7 +818,7 @@ namespace ModManagerGUI.PVKModules
         }
 
         public async Task<bool> RepackEditedPVKAsync(string tempEditPath, string originalPvkPath, 
-            IProgress<int>? progress = null, CancellationToken cancellationToken = default)
+            IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -886,7 +886,7 @@ namespace ModManagerGUI.PVKModules
 
 
         public async Task<BatchOperationResult> BatchCreatePVKAsync(List<string> folderPaths, 
-            IProgress<BatchProgress>? progress = null, CancellationToken cancellationToken = default)
+            IProgress<BatchProgress> progress = null, CancellationToken cancellationToken = default)
         {
             var result = new BatchOperationResult();
             
@@ -959,7 +959,7 @@ namespace ModManagerGUI.PVKModules
 
         // ==================== 私有辅助方法 ====================
 
-        private async Task<List<PvkFileEntry>> CollectFilesFromFolderWithProgress(string folderPath, IProgress<int>? progress, CancellationToken cancellationToken)
+        private async Task<List<PvkFileEntry>> CollectFilesFromFolderWithProgress(string folderPath, IProgress<int> progress, CancellationToken cancellationToken)
         {
             var files = new List<PvkFileEntry>();
             try
@@ -1063,11 +1063,11 @@ namespace ModManagerGUI.PVKModules
             try
             {
                 // 获取当前PVK/MOD的密钥
-                string? pvkName = ExtractPvkNameFromContext();
+                string pvkName = ExtractPvkNameFromContext();
 
                 if (!string.IsNullOrEmpty(pvkName))
                 {
-                    string? currentPath = _parent?.currentBrowserPath;
+                    string currentPath = _parent?.currentBrowserPath;
                     string modName = DetermineModNameForOperation(currentPath ?? "");
 
                     var keys = GetKeysFromPvKeyFile(currentPath ?? "", modName, pvkName);
@@ -1094,11 +1094,11 @@ namespace ModManagerGUI.PVKModules
             try
             {
                 // 获取当前PVK/MOD的密钥
-                string? pvkName = ExtractPvkNameFromContext();
+                string pvkName = ExtractPvkNameFromContext();
 
                 if (!string.IsNullOrEmpty(pvkName))
                 {
-                    string? currentPath = _parent?.currentBrowserPath;
+                    string currentPath = _parent?.currentBrowserPath;
                     string modName = DetermineModNameForOperation(currentPath ?? "");
 
                     var keys = GetKeysFromPvKeyFile(currentPath ?? "", modName, pvkName);
@@ -1111,7 +1111,7 @@ namespace ModManagerGUI.PVKModules
 
                 // 回退到静态配置
                 Console.WriteLine($"[GetCKeyFromSettings] 回退到静态配置");
-                string? cKey = PVKManagementControl.PVKConfig.CurrentCKey;
+                string cKey = PVKManagementControl.PVKConfig.CurrentCKey;
                 return string.IsNullOrEmpty(cKey) ? "" : cKey;
             }
             catch (Exception ex)
@@ -1121,7 +1121,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        private string? ExtractPvkNameFromContext()
+        private string ExtractPvkNameFromContext()
         {
             try
             {
@@ -1164,7 +1164,7 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        private PvkKeyPair? GetKeysFromPvKeyFileForCurrentOperation(string? pvkName)
+        private PvkKeyPair GetKeysFromPvKeyFileForCurrentOperation(string pvkName)
         {
             try
             {
@@ -1226,8 +1226,8 @@ namespace ModManagerGUI.PVKModules
             }
         }
 
-        // 事件触发方法 - 使用 string? 和 int
-        private void OnProgressStatusChanged(string? status) => ProgressStatusChanged?.Invoke(this, status);
+        // 事件触发方法 - 使用 string 和 int
+        private void OnProgressStatusChanged(string status) => ProgressStatusChanged?.Invoke(this, status);
         private void OnProgressValueChanged(int value) => ProgressValueChanged?.Invoke(this, value);
         private void OnOperationCompleted() => OperationCompleted?.Invoke(this, EventArgs.Empty);
         private void OnOperationCancelled() => OperationCancelled?.Invoke(this, EventArgs.Empty);

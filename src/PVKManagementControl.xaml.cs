@@ -1575,17 +1575,17 @@ namespace ModManagerGUI
                 RefreshPVKFileList();
 
                 string modeDescription = canEditFiles ? "完全编辑" : "部分编辑";
-                string message2 = $"已进入{modeDescription}模式";
+                string modeMessage = $"已进入{modeDescription}模式";
                 if (canEditFiles)
                 {
-                    message2 += "\n\n可以编辑基本信息和文件内容，修改后请点击'重打包'按钮保存更改";
+                    modeMessage += "\n\n可以编辑基本信息和文件内容，修改后请点击'重打包'按钮保存更改";
                 }
                 else
                 {
-                    message2 += "\n\n可以编辑基本信息，但文件内容为只读模式。基本信息仍会在重打包时保存。";
+                    modeMessage += "\n\n可以编辑基本信息，但文件内容为只读模式。基本信息仍会在重打包时保存。";
                 }
 
-                MessageBox.Show(message2, "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(modeMessage, "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 Console.WriteLine($"PVK编辑模式启动完成 - 模式: {modeDescription}");
 
                 UpdateButtonStatesSafe();
@@ -3163,8 +3163,8 @@ namespace ModManagerGUI
         }
         #endregion
 
-        #region 批量操作
-        private void BtnBatchProcess_Click(object sender, RoutedEventArgs e)
+        #region 编辑基本信息
+        private void BtnEditInfo_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -3780,7 +3780,7 @@ namespace ModManagerGUI
                 uint crc = 0xFFFFFFFF;
                 foreach (byte b in data)
                 {
-                    crc ^= (byte)b;
+                    crc ^= b;
                     for (int j = 0; j < 8; j++)
                     {
                         if ((crc & 1) != 0)
